@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using SysFileView;
+using static MPPlayer.BL.SysFileView;
 using System.Threading;
 using System.IO;
 
@@ -135,7 +135,7 @@ namespace MPPlayer.BL {
 
             do {
                 try {
-                    TempInfo = SysFileView.SysFileView.GetAllUsbDrives();
+                    TempInfo = SysFileView.GetAllUsbDrives();
                     bSuccess = true;
                 } catch {
                     RetryCount++;
@@ -392,7 +392,7 @@ namespace MPPlayer.BL {
                 string szMessage;
 
                 // The first character of DriveMap is taken as the drive letter to format.
-                if (!SysFileView.SysFileView.FormatDrive(partition.DriveMap.ToCharArray()[0], out szMessage)) {
+                if (!SysFileView.FormatDrive(partition.DriveMap.ToCharArray()[0], out szMessage)) {
                     // A partition that fails to format still advances progress by its whole
                     // 100/count share, because none of its copy steps will run.
                     UpdateProgress(Args, ref Progress, 100 / Args.Partitions.Count);
@@ -431,7 +431,7 @@ namespace MPPlayer.BL {
                                 // CreateNew throws if the file already exists. Here the drive has
                                 // just been formatted.
                                 using (
-                                    FileStream Stream = new FileStream(string.Format("{0}{1}", partition.DriveMap, DummyFileItem.Key), FileMode.CreateNew, FileAccess.ReadWrite)
+                                    FileStream Stream = new FileStream(Path.Combine(partition.DriveMap, DummyFileItem.Key), FileMode.CreateNew, FileAccess.ReadWrite)
                                 ) {
                                     Stream.Write(DummyFileItem.Value, 0, DummyFileItem.Value.Length);
                                 }
@@ -451,7 +451,7 @@ namespace MPPlayer.BL {
                                     // and file C:\Music\A\x.mp3, this yields DriveMap followed by
                                     // \A.
                                     string szDirName = string.Format("{0}{1}", partition.DriveMap, Item.FileInfoItem.DirectoryName.Substring(Item.RelativeDir.FullName.Length, Item.FileInfoItem.DirectoryName.Length - Item.RelativeDir.FullName.Length));
-                                    string szFileName = string.Format(@"{0}\{1}", szDirName, Item.FileInfoItem.Name);
+                                    string szFileName = Path.Combine(szDirName, Item.FileInfoItem.Name);
 
                                     if (!Directory.Exists(szDirName))
                                         Directory.CreateDirectory(szDirName);
