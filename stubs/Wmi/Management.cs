@@ -138,9 +138,9 @@ namespace System.Management {
         // Watches the table on a thread of its own and raises EventArrived there each time it changes.
         public void Start() {
             string Table = Path.GetFullPath(UsbDiskTable.FileName);
+            string Last = UsbDiskTable.ReadText(Table);
             ManualResetEvent StopSignal = Stopping = new ManualResetEvent(false);
             Poller = new Thread(() => {
-                string Last = UsbDiskTable.ReadText(Table);
                 while (!StopSignal.WaitOne(200)) {
                     string Now = UsbDiskTable.ReadText(Table);
                     if (Now == null || Now == Last) continue;
