@@ -86,18 +86,17 @@ namespace MPPlayer.Tests {
         public void IsValidNeedsAFileAPlayerAndRoom() {
             WriteTable("1|" + Player + "|AC0001|removable|60000|E");
             Logic.RefreshDevices();
-            Logic.AddFile(new ListFileInfoItem(MakeFile("song.mp3", 1000)));
+            Logic.AddFile(new ListFileInfoItem(new DirectoryInfo(Root), Directory.GetParent(Root)));
             Assert.False(Logic.IsValid);
             Logic.SetDrive(@"\\.\PHYSICALDRIVE1", "E:", true);
             Assert.True(Logic.IsValid);
 
-            Logic.AddFile(new ListFileInfoItem(MakeFile("long.mp3", 60000)));
+            Logic.AddFile(new ListFileInfoItem(MakeFile("long.mp3", 60001)));
             Assert.False(Logic.IsValid);
 
-            ulong Mp3Placeholder = Logic.AcupideDiskSpace - 61000;
             Logic.ProjectType = ProjectType.WAV;
+            Assert.True(Logic.AcupideDiskSpace < Logic.TotalDiskSpace);
             Assert.False(Logic.IsValid);
-            Assert.NotEqual(Mp3Placeholder, Logic.AcupideDiskSpace);
         }
 
         [Fact]
