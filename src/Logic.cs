@@ -197,16 +197,16 @@ namespace MPPlayer.BL {
                     for (j = 0; j < DeviceInfoList[i].Partitions.Count; j++) {
                         if (!TempInfo.Exists(
                             (DI) => DI.ID == DeviceInfoList[i].ID && DI.SerialNumber == DeviceInfoList[i].SerialNumber &&
-                                    DI.Partitions.Exists(P => DeviceInfoList[i].Partitions.Exists(PI => PI.DiskIndex == P.DiskIndex))
-                            ) && OnDeviceChangedIvk != null
+                                    DI.Partitions.Exists(P => P.DiskIndex == DeviceInfoList[i].Partitions[j].DiskIndex)
+                            )
                         ) {
-                            DCEA = new DeviceChangesEventArgs(DeviceInfoList[i], DeviceInfoList[i].Partitions.Find((P) => DeviceInfoList[i].Partitions.Exists(PI => PI.DiskIndex == P.DiskIndex)), DeviceStatus.Removed);
+                            DCEA = new DeviceChangesEventArgs(DeviceInfoList[i], DeviceInfoList[i].Partitions[j], DeviceStatus.Removed);
 
                             // The index is decremented so the element that shifts into this slot
                             // is still checked. The same applies to i further down.
                             DeviceInfoList[i].Partitions.RemoveAt(j--);
 
-                            OnDeviceChangedIvk(this, DCEA);
+                            if (OnDeviceChangedIvk != null) OnDeviceChangedIvk(this, DCEA);
                         }
                     }
                 }
