@@ -99,7 +99,7 @@ namespace MPPlayer {
         }
 
         private void AddFiles(List<ListFileInfoItem> Items) {
-            // ListFileInfoItem.ToString throws for folders, so a row shows the path below RelativeDir.
+            // A row shows the path below RelativeDir, not only the name that ListFileInfoItem.ToString gives.
             foreach (ListFileInfoItem Item in Items)
                 Files.Items.Add(new Row<ListFileInfoItem> { Item = Item,
                     Text = (Item.FileInfoItem ?? (FileSystemInfo)Item.DirInfoItem).FullName.Substring(Item.RelativeDir.FullName.Length).TrimStart(Path.DirectorySeparatorChar) });

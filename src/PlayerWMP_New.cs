@@ -72,9 +72,8 @@ namespace MPPlayer.BL
 
         public override string ToString()
         {
-            // Throws for directory items, because the directory constructor never sets
-            // FileInfoItem.
-            return FileInfoItem.Name;
+            // The directory constructor sets DirInfoItem instead of FileInfoItem.
+            return FileInfoItem != null ? FileInfoItem.Name : DirInfoItem.Name;
         }
     }
     public class SysFileView
@@ -413,6 +412,7 @@ namespace MPPlayer.BL
                         sw.Write("\r\n");
                         string output = process.StandardOutput.ReadToEnd();
                         process.WaitForExit();
+                        process.Dispose();
                         System.Text.RegularExpressions.Regex regex = new System.Text.RegularExpressions.Regex(" [A-Z0-9][A-Z0-9][A-Z0-9][A-Z0-9]-[A-Z0-9][A-Z0-9][A-Z0-9][A-Z0-9]");
                         // format.com's success text is checked two ways: the phrase "format
                         // complete" in any case, or a volume serial shaped like " XXXX-XXXX", so

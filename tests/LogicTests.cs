@@ -5,19 +5,28 @@ using System.Linq;
 using System.Threading;
 using MPPlayer.BL;
 using Xunit;
+using static MPPlayer.BL.SysFileView;
 
 // The tests change the current directory, where the WMI stand-in reads usb-disks.txt.
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace MPPlayer.Tests {
     public class LogicTests : IDisposable {
+        // Hands a scan to the logic the way RefreshDevices does, for drives the stand-in can't give.
+        private class ScanLogic : Logic {
+            public void Scan(params DriveInf[] Drives) {
+                InsertDevices(Drives.ToList());
+                RemoveDevices(Drives.ToList());
+            }
+        }
+
         private const string Player = "ACTIONS HS USB FlashDisk USB Device";
         private const string DiskE = "1|" + Player + "|AC0001|removable|67108864|E";
         private const string DiskF = "2|" + Player + "|AC0002|removable|134217728|F";
         private readonly string OldDirectory = Directory.GetCurrentDirectory();
         private readonly string Root = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
         private readonly List<DeviceChangesEventArgs> Changes = new List<DeviceChangesEventArgs>();
-        private readonly Logic Logic = new Logic();
+        private readonly ScanLogic Logic = new ScanLogic();
 
         public LogicTests() {
             Directory.CreateDirectory(Root);
@@ -63,6 +72,19 @@ namespace MPPlayer.Tests {
             DeviceChangesEventArgs Removed = Assert.Single(Changes);
             Assert.Equal(DeviceStatus.Removed, Removed.Status);
             Assert.Equal("AC0001", Removed.Device.SerialNumber);
+        }
+
+        [Fact]
+        public void RefreshDevicesReportsThePartitionThatLeavesADriveThatStays() {
+            Logic.Scan(TwoPartitionDrive(0, 1));
+            Changes.Clear();
+            Logic.Scan(TwoPartitionDrive(0));
+            DeviceChangesEventArgs Removed = Assert.Single(Changes);
+            Assert.Equal(1, Removed.Partition.DiskIndex);
+        }
+
+        private static DriveInf TwoPartitionDrive(params long[] DiskIndexes) {
+            return new DriveInf { ID = "1", SerialNumber = "AC0001", Partitions = DiskIndexes.Select(Index => new Partition { DiskIndex = Index }).ToList() };
         }
 
         [Fact]
@@ -125,6 +147,7 @@ namespace MPPlayer.Tests {
             WorkerArgs Args = Logic.Execute();
             Assert.Equal(new[] { "loose.mp3", "music", "music/a.mp3", "music/Album" },
                 Args.Items.Select(I => (I.FileInfoItem ?? (FileSystemInfo)I.DirInfoItem).FullName.Substring(Root.Length + 1).Replace('\\', '/')));
+            Assert.Equal(new[] { "loose.mp3", "music", "a.mp3", "Album" }, Args.Items.Select(I => I.ToString()));
             foreach (string Drive in new[] { "E:", "F:" }) {
                 Assert.Equal(new[] { "loose.mp3" }, Directory.GetFiles(Drive).Select(Path.GetFileName));
                 Assert.True(File.Exists(Path.Combine(Drive, "music", "a.mp3")));
