@@ -76,14 +76,14 @@ namespace MPPlayer.Tests {
 
         [Fact]
         public void RefreshDevicesReportsThePartitionThatLeavesADriveThatStays() {
-            Logic.Scan(TwoPartitionDrive(0, 1));
+            Logic.Scan(DriveWithPartitions(0, 1));
             Changes.Clear();
-            Logic.Scan(TwoPartitionDrive(0));
+            Logic.Scan(DriveWithPartitions(0));
             DeviceChangesEventArgs Removed = Assert.Single(Changes);
             Assert.Equal(1, Removed.Partition.DiskIndex);
         }
 
-        private static DriveInf TwoPartitionDrive(params long[] DiskIndexes) {
+        private static DriveInf DriveWithPartitions(params long[] DiskIndexes) {
             return new DriveInf { ID = "1", SerialNumber = "AC0001", Partitions = DiskIndexes.Select(Index => new Partition { DiskIndex = Index }).ToList() };
         }
 
