@@ -18,12 +18,12 @@ namespace MPPlayer.BL {
     }
 
     public class AvailableSizeChangedEventArgs : EventArgs {
-        public ulong AcupideDiskSpace { get; private set; }
+        public ulong OccupiedDiskSpace { get; private set; }
         public ulong TotalDiskSpace { get; private set; }
         public ulong AvailableDiskSpace { get; private set; }
-        public AvailableSizeChangedEventArgs(ulong totalDiskSpace, ulong acupideDiskSpace, ulong availableDiskSpace) {
+        public AvailableSizeChangedEventArgs(ulong totalDiskSpace, ulong occupiedDiskSpace, ulong availableDiskSpace) {
             TotalDiskSpace = totalDiskSpace;
-            AcupideDiskSpace = acupideDiskSpace;
+            OccupiedDiskSpace = occupiedDiskSpace;
             AvailableDiskSpace = availableDiskSpace;
         }
     }
@@ -86,22 +86,22 @@ namespace MPPlayer.BL {
         }
 
         public ulong AvailableDiskSpace {
-            get { return TotalDiskSpace - AcupideDiskSpace; }
+            get { return TotalDiskSpace - OccupiedDiskSpace; }
         }
 
         public ulong TotalDiskSpace {
             get { return GetTotalDiskSpace(); }
         }
 
-        public ulong AcupideDiskSpace {
-            get { return GetAcupideDiskSpace(); }
+        public ulong OccupiedDiskSpace {
+            get { return GetOccupiedDiskSpace(); }
         }
 
         public bool IsValid {
             get { 
                 // A selection is valid only if the files fit on the smallest selected partition,
                 // at least one file is listed, and at least one partition is selected.
-                if (AvailableDiskSpace < 0 || TotalDiskSpace < AcupideDiskSpace || FileList.Count <= 0)
+                if (AvailableDiskSpace < 0 || TotalDiskSpace < OccupiedDiskSpace || FileList.Count <= 0)
                     return false;
                 if (DeviceInfoList.Find((DriveInf D) => (D.Partitions != null) && D.Partitions.Exists(P => P.Selected)) == null)
                     return false;
@@ -154,11 +154,11 @@ namespace MPPlayer.BL {
         public void RefreshFreeSpace() {
             if (OnAvailableSizeChangedIvk != null) {
                 ulong totalDiskSpace = GetTotalDiskSpace();
-                ulong acupidDiskSpace = GetAcupideDiskSpace();
+                ulong occupiedDiskSpace = GetOccupiedDiskSpace();
                 // Both values are unsigned, so the difference is clamped to 0 to avoid wrapping.
                 // Example: total 100 and needed 150 report 0 available, not a huge number.
-                ulong availableDiskSpace = totalDiskSpace >= acupidDiskSpace ? (ulong)(totalDiskSpace - acupidDiskSpace) : 0;
-                OnAvailableSizeChangedIvk(this, new AvailableSizeChangedEventArgs(totalDiskSpace, acupidDiskSpace, availableDiskSpace));
+                ulong availableDiskSpace = totalDiskSpace >= occupiedDiskSpace ? (ulong)(totalDiskSpace - occupiedDiskSpace) : 0;
+                OnAvailableSizeChangedIvk(this, new AvailableSizeChangedEventArgs(totalDiskSpace, occupiedDiskSpace, availableDiskSpace));
             }
         }
 
@@ -242,7 +242,7 @@ namespace MPPlayer.BL {
         /// Sums the byte length of every listed file. The placeholder track is counted only when no
         /// folder items are listed, matching the rule Execute uses when it writes that track.
         /// </summary>
-        private ulong GetAcupideDiskSpace() {
+        private ulong GetOccupiedDiskSpace() {
             ulong dwResult = 0;
             bool IsDirExists = false;
             

@@ -59,7 +59,7 @@ namespace MPPlayer {
                 Logic.SetDrive(Player.Device.Name, Player.Partition.DriveMap, e.NewValue == CheckState.Checked);
             };
             Logic.OnAvailableSizeChanged += (sender, e) => Space.Text = string.Format("Total {0:N0} KB, needed {1:N0} KB, available {2:N0} KB",
-                e.TotalDiskSpace / 1024, e.AcupideDiskSpace / 1024, e.AvailableDiskSpace / 1024);
+                e.TotalDiskSpace / 1024, e.OccupiedDiskSpace / 1024, e.AvailableDiskSpace / 1024);
             Logic.OnProgressChanged += (sender, e) => BeginInvoke((Action)(() => Progress.Value = Math.Min(100, e.Progress)));
             Logic.OnFormatError += (sender, e) => { lock (Errors) Errors.Add(e.GetException().Message); };
 

@@ -96,12 +96,12 @@ namespace MPPlayer.Tests {
             Logic.SetDrive(@"\\.\PHYSICALDRIVE1", "E:", true);
             Assert.Equal(67108864UL, Logic.TotalDiskSpace);
 
-            ulong Placeholder = Logic.AcupideDiskSpace;
+            ulong Placeholder = Logic.OccupiedDiskSpace;
             Assert.True(Placeholder > 0);
             Logic.AddFile(new ListFileInfoItem(MakeFile("song.mp3", 1000)));
-            Assert.Equal(Placeholder + 1000, Logic.AcupideDiskSpace);
+            Assert.Equal(Placeholder + 1000, Logic.OccupiedDiskSpace);
             Logic.AddFile(new ListFileInfoItem(new DirectoryInfo(Root), Directory.GetParent(Root)));
-            Assert.Equal(1000UL, Logic.AcupideDiskSpace);
+            Assert.Equal(1000UL, Logic.OccupiedDiskSpace);
         }
 
         [Fact]
@@ -117,7 +117,7 @@ namespace MPPlayer.Tests {
             Assert.False(Logic.IsValid);
 
             Logic.ProjectType = ProjectType.WAV;
-            Assert.True(Logic.AcupideDiskSpace < Logic.TotalDiskSpace);
+            Assert.True(Logic.OccupiedDiskSpace < Logic.TotalDiskSpace);
             Assert.False(Logic.IsValid);
         }
 
@@ -134,7 +134,7 @@ namespace MPPlayer.Tests {
             Assert.Equal(100, Progress.Last());
             foreach (string Drive in new[] { "E:", "F:" }) {
                 Assert.Equal(new[] { "00010_001.mp3", "loose.mp3" }, Directory.GetFiles(Drive).Select(Path.GetFileName).OrderBy(N => N));
-                Assert.Equal((long)Logic.AcupideDiskSpace - 10, new FileInfo(Path.Combine(Drive, "00010_001.mp3")).Length);
+                Assert.Equal((long)Logic.OccupiedDiskSpace - 10, new FileInfo(Path.Combine(Drive, "00010_001.mp3")).Length);
             }
 
             DirectoryInfo Album = new DirectoryInfo(Path.Combine(Root, "music", "Album"));
