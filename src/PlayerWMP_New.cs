@@ -356,7 +356,7 @@ namespace MPPlayer.BL
         public static bool FormatDrive(char DriveLetter, out string error)
         {
             // Starts non-zero so that finding no matching volume counts as failure, not success.
-            uint error_cose = 999;
+            uint error_code = 999;
             error = string.Empty;
 
             #region use WMI format disk
@@ -368,7 +368,7 @@ namespace MPPlayer.BL
                     mo.Get();
                     // Format arguments are file system, quick format, cluster size 1024, empty
                     // label and no compression; a return of 0 means success.
-                    error_cose = (uint)mo.InvokeMethod("Format", new object[] { "FAT32", true, 1024, "", false });
+                    error_code = (uint)mo.InvokeMethod("Format", new object[] { "FAT32", true, 1024, "", false });
                 }
             }
             catch (System.Exception ex)
@@ -378,7 +378,7 @@ namespace MPPlayer.BL
 
             #endregion
             //disk has been formatted!
-            if (error_cose == 0)
+            if (error_code == 0)
                 return true;
 
             #region use format.com
@@ -386,13 +386,13 @@ namespace MPPlayer.BL
             // Reached only when the WMI Format call did not return 0, including when no
             // Win32_Volume matched or it threw; error may already hold the WMI message and later
             // text is appended.
-            if (error_cose != 0)
+            if (error_code != 0)
             {
                 try
                 {
                     System.IO.DriveInfo drive = new System.IO.DriveInfo(string.Format("{0}:", DriveLetter));
                     // The fallback runs only for a ready removable drive; any other drive type
-                    // leaves error_cose non-zero and the method returns false.
+                    // leaves error_code non-zero and the method returns false.
                     if (drive.IsReady && drive.DriveType == DriveType.Removable)
                     {
                         System.Diagnostics.ProcessStartInfo startInfo = new System.Diagnostics.ProcessStartInfo();
@@ -418,7 +418,7 @@ namespace MPPlayer.BL
                         // complete" in any case, or a volume serial shaped like " XXXX-XXXX", so
                         // output that lacks the phrase can still count as success.
                         if (output.ToLower().Contains("format complete") || regex.IsMatch(output))
-                            error_cose = 0;
+                            error_code = 0;
                         else
                             error += output;
                     }
@@ -430,7 +430,7 @@ namespace MPPlayer.BL
             }
 
             #endregion
-            return error_cose == 0;
+            return error_code == 0;
         }
     }
 }
