@@ -413,7 +413,7 @@ namespace MPPlayer.BL {
                     // Runs on a pool thread for one partition. Any exception marks only that
                     // partition as failed and is reported through OnFormatError, so the other
                     // partitions keep copying.
-                    Action<object> action = delegate(object param0) {
+                    Action<object> action = delegate(object state) {
                         try {
                             KeyValuePair<string, byte[]> DummyFileItem = new KeyValuePair<string,byte[]>();
                             if (!isDirExists) {
@@ -481,9 +481,9 @@ namespace MPPlayer.BL {
                     IAsyncResult iar = action.BeginInvoke(null, ar => {
                         System.Runtime.Remoting.Messaging.AsyncResult asyncResult = (System.Runtime.Remoting.Messaging.AsyncResult)ar;
                         try {
-                            var handleblase= (Action< object>) asyncResult.AsyncDelegate;
+                            var invokedAction= (Action< object>) asyncResult.AsyncDelegate;
 
-                            handleblase.EndInvoke(ar);
+                            invokedAction.EndInvoke(ar);
                         } catch {
                         }
                         
