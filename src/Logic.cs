@@ -157,7 +157,7 @@ namespace MPPlayer.BL {
                 ulong occupiedDiskSpace = GetOccupiedDiskSpace();
                 // Both values are unsigned, so the difference is clamped to 0 to avoid wrapping.
                 // Example: total 100 and needed 150 report 0 available, not a huge number.
-                ulong availableDiskSpace = totalDiskSpace >= occupiedDiskSpace ? (ulong)(totalDiskSpace - occupiedDiskSpace) : 0;
+                ulong availableDiskSpace = totalDiskSpace >= occupiedDiskSpace ? totalDiskSpace - occupiedDiskSpace : 0;
                 OnAvailableSizeChangedIvk(this, new AvailableSizeChangedEventArgs(totalDiskSpace, occupiedDiskSpace, availableDiskSpace));
             }
         }
@@ -336,8 +336,7 @@ namespace MPPlayer.BL {
                 szFullNameA = (a.FileInfoItem == null) ? a.DirInfoItem.FullName.Substring(a.RelativeDir.FullName.Length) : a.FileInfoItem.FullName.Substring(a.RelativeDir.FullName.Length);
                 szFullNameB = (b.FileInfoItem == null) ? b.DirInfoItem.FullName.Substring(b.RelativeDir.FullName.Length) : b.FileInfoItem.FullName.Substring(b.RelativeDir.FullName.Length);
 
-                int Result = szFullNameA.CompareTo(szFullNameB);
-                return Result;
+                return szFullNameA.CompareTo(szFullNameB);
             } else if (a.isSubDirItem) {
                 return 1;
             } else if (b.isSubDirItem) {
